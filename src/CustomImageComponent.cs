@@ -6,6 +6,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using static Model.Definition.Component;
+using Component = Model.Definition.Component;
 
 namespace BrateTia
 {

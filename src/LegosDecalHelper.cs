@@ -1,4 +1,3 @@
-using Culling;
 using Model;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;

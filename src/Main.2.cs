@@ -4,6 +4,7 @@ using Game.State;
 using HarmonyLib;
 using KeyValue.Runtime;
 using Model;
+using Model.ComponentBuilders;
 using RollingStock;
 using System;
 using System.Collections.Generic;
@@ -13,6 +14,7 @@ using UI.Builder;
 using UI.CarCustomizeWindow;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
+using Definition = Model.Definition;
 
 namespace BrateTia
 {
@@ -683,5 +685,35 @@ namespace BrateTia
             return false;
         }
         public override string Kind { get; } = "MaterialColorizerComponent";
+    }
+
+    [ComponentBuilder]
+    public class MaterialColorizerComponentBuilder : IComponentBuilder
+    {
+        public System.Type ComponentType => typeof(MaterialColorizerComponent);
+
+        /// <summary>
+        /// Colours every car material whose name matches with the colour of the component's id, at
+        /// once and on every change of that colour.
+        /// </summary>
+        public void Build(ComponentBuilderContext ctx, Definition.Component component)
+        {
+            var colorizer = (MaterialColorizerComponent)component;
+            var car = ctx.GameObject.GetComponentInParent<Car>();
+            string key = colorizer.ColorID == "base" || colorizer.ColorID == "lettering" ? "_colorScheme" : "legoscolors." + colorizer.ColorID;
+            ctx.ObserveProperty(key, delegate (Value value)
+            {
+                foreach (var renderer in car.GetComponentsInChildren<Renderer>(true))
+                {
+                    foreach (var material in renderer.sharedMaterials)
+                    {
+                        if (colorizer.DoesNameMatch(material.name))
+                        {
+                            material.SetColor("_BaseColor", Main.GetColorForKeyValue(car.KeyValueObject, colorizer.ColorID));
+                        }
+                    }
+                }
+            });
+        }
     }
 }

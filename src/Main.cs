@@ -10,13 +10,13 @@ using System.Linq;
 using Model;
 using System;
 using Helpers;
-using BrateTia.Effects.Decals;
+using Effects.Decals;
 using Game.State;
 using RollingStock;
 using System.Reflection;
 using System.Security.Policy;
 using Model.Definition;
-using Model.AI;
+using Model.ComponentBuilders;
 using HarmonyLib;
 
 namespace BrateTia;
@@ -35,6 +35,7 @@ public static class Main
 	public static Dictionary<string, string> imageLocations = new Dictionary<string, string>();
 	public static bool enableCulling = true;
 	public static LogosAndDecoCullingManager cullingManager;
+	public static AssetBundle assetBundle;
 
 
 	/// <summary>
@@ -76,6 +77,7 @@ public static class Main
 			AssetBundle assetbundle = AssetBundle.LoadFromFile(Path.Combine(modEntry.Path, "stuff"));
 			debugMaterial = assetbundle.LoadAsset<Material>("debug.mat");
 			decalMaterial = assetbundle.LoadAsset<Material>("decal.mat");
+			assetBundle = assetbundle;
 			
 			LoadImages();
 			
@@ -234,11 +236,11 @@ public static class Main
 			{
 				if (item.ID == "lettering")
 				{
-					SetKey(car, $"numberingfont", item.Value);
+					SetKey(car, $"letteringfont", item.Value);
 				}
 				else
 				{
-					SetKey(car, $"letteringfont", item.Value);
+					SetKey(car, $"numberingfont", item.Value);
 				}
 			}
 			else if (item.ID == "" || item.Value == "")
