@@ -316,8 +316,8 @@ namespace Model
 
         public event Action<bool> OnVisibleDidChange;
 
-        /// <summary>The whole consist, this car included, from the given end.</summary>
-        public IEnumerable<Car> EnumerateCoupled(LogicalEnd fromEnd) => fromEnd == LogicalEnd.A ? consist : Enumerable.Reverse(consist);
+        /// <summary>The whole consist, this car included.</summary>
+        public IEnumerable<Car> EnumerateCoupled(LogicalEnd fromEnd) => consist;
 
         public static void Couple(params Car[] cars)
         {
@@ -543,11 +543,9 @@ namespace UI.Builder
             return control;
         }
 
-        public UIControl AddLabel(string text)
+        public void AddLabel(string text)
         {
-            var label = Add("label", null, null);
-            label.Label = lastLabel = text;
-            return label;
+            Add("label", null, null).Label = lastLabel = text;
         }
 
         public UIControl AddButton(string text, Action action)

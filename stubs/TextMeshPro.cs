@@ -9,7 +9,7 @@ namespace TMPro
         public static TMP_FontAsset CreateFontAsset(Font font) => new() { name = font.name };
     }
 
-    public enum FontStyles { Normal, Bold }
+    public enum FontStyles { Normal }
 
     public class TMP_Text : Behaviour
     {

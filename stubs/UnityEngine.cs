@@ -23,8 +23,6 @@ namespace UnityEngine
         }
 
         protected virtual Object Copy() => (Object)MemberwiseClone();
-
-        public override string ToString() => name;
     }
 
     public enum PrimitiveType { Cube }
@@ -323,10 +321,7 @@ namespace UnityEngine
         public override string ToString() => FormattableString.Invariant($"RGBA({r:0.###}, {g:0.###}, {b:0.###}, {a:0.###})");
     }
 
-    public struct Vector2
-    {
-        public float x, y;
-    }
+    public struct Vector2 { }
 
     public struct Vector3
     {
@@ -352,10 +347,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Quaternion
-    {
-        public float x, y, z, w;
-    }
+    public struct Quaternion { }
 
     public static class Mathf
     {

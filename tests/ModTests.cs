@@ -39,7 +39,7 @@ public class ModTests
             Console.SetOut(console);
         }
         Assert.False(UnityModManager.modEntries.Single().Loaded);
-        Assert.Contains("Failed to load Tinker's Logos and Deco:", log.ToString());
+        Assert.Contains("Failed to load BrateTia:", log.ToString());
         Assert.Empty(Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners));
         Assert.Equal(8, CarDefinition.Kinds.Count);
     }
