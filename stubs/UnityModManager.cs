@@ -123,7 +123,7 @@ namespace UnityModManagerNet
                 var draw = field.GetCustomAttribute<DrawAttribute>();
                 if (draw == null) continue;
                 var value = (bool)field.GetValue(instance);
-                if (GUILayout.Toggle(value, draw.Label ?? field.Name) != value)
+                if (GUILayout.Toggle(value, draw.Label) != value)
                 {
                     field.SetValue(instance, !value);
                     instance.OnChange();
