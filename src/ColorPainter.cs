@@ -53,8 +53,8 @@ namespace BrateTia
             if (newid != "base" && newid != "lettering")
             {
                 id = "legoscolors." + newid;
-                // The observer is kept so the subscription stays referenced for the life of this
-                // painter.
+                // The observer is kept so the subscription lasts for the life of this painter and
+                // is disposed when it is destroyed.
                 observer = car.KeyValueObject.Observe(id, OnChange);
                 // A missing or unparsable hex value falls back to white.
                 var newColor = ColorHelper.ColorFromHex((string)car.KeyValueObject[id]);
@@ -86,6 +86,11 @@ namespace BrateTia
             }
         }
 
+
+        void OnDestroy()
+        {
+            observer?.Dispose();
+        }
 
         void Update()
         {

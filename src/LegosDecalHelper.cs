@@ -28,6 +28,10 @@ namespace BrateTia
 
         void OnDisable()
         {
+            if (attachedCar != null)
+            {
+                attachedCar.OnVisibleDidChange -= OnCarVisibilityChange;
+            }
             if (Main.enableCulling)
             {
                 SetDecalRegistered(false);

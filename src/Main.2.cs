@@ -70,10 +70,11 @@ namespace BrateTia
                     {
                         // Each car-shader material is cloned so that setting wear and colour
                         // affects only this car and not every car sharing the material. The car id
-                        // is appended to the name, so the name tells the copies apart.
+                        // is appended to the name, so the name tells the copies apart; a copy made
+                        // for this car by an earlier pass is kept rather than copied again.
                         renderer.sharedMaterials = renderer.sharedMaterials.Select((mat) =>
                         {
-                            if (mat.shader.name == "Railroader/Standard Car Shader (Builtin)")
+                            if (mat.shader.name == "Railroader/Standard Car Shader (Builtin)" && !mat.name.EndsWith(" (" + component.id + ")"))
                             {
                                 var newMat = UnityEngine.Object.Instantiate(mat);
                                 newMat.name = mat.name + " (" + component.id + ")";
@@ -96,7 +97,8 @@ namespace BrateTia
                                 material2.SetColor("_BaseColor", UnityEngine.Color.white);
                                 foreach (var item in comps)
                                 {
-                                    if (item.DoesNameMatch(material2.name))
+                                    // Matched on the name without the car id, as given in the definition.
+                                    if (item.DoesNameMatch(material2.name.Replace(" (" + component.id + ")", "")))
                                     {
                                         renderer.sharedMaterials[num].SetColor("_BaseColor", Main.GetColorForKeyValue(component.KeyValueObject, item.ColorID));
                                     }
@@ -707,7 +709,7 @@ namespace BrateTia
                 {
                     foreach (var material in renderer.sharedMaterials)
                     {
-                        if (colorizer.DoesNameMatch(material.name))
+                        if (colorizer.DoesNameMatch(material.name.Replace(" (" + car.id + ")", "")))
                         {
                             material.SetColor("_BaseColor", Main.GetColorForKeyValue(car.KeyValueObject, colorizer.ColorID));
                         }

@@ -22,13 +22,14 @@ public class CarTests
     [Fact]
     public void ColourizedMaterialsFollowTheirColourPerCar()
     {
-        var shows = Host.Shows(Host.Run("{bodyMaterials: ['Body Paint', 'Frame'], detailMaterials: ['Body Detail'], components: [{kind: 'MaterialColorizerComponent', Name: 'tint', ColorID: 'stripe', MaterialName: 'Body'}, "
-            + "{kind: 'ColorPainterComponent', Name: 'p', ColorID: 'stripe'}]}", "show", "window", "pick", "stripe", "#0000FF", "show"));
+        var shows = Host.Shows(Host.Run("{bodyMaterials: ['Body Paint', 'Frame'], detailMaterials: ['Body Detail', 'Trim'], components: [{kind: 'MaterialColorizerComponent', Name: 'tint', ColorID: 'stripe', MaterialName: 'Body'}, "
+            + "{kind: 'MaterialColorizerComponent', Name: 'trim', ColorID: 'stripe', MaterialName: 'Trim', MatchNameExact: true}, {kind: 'ColorPainterComponent', Name: 'p', ColorID: 'stripe'}]}", "show", "window", "pick", "stripe", "#0000FF", "show"));
         Assert.Contains("Body Paint [Railroader/Standard Car Shader (Builtin)] _BaseColor=RGBA(1, 1, 1, 1); Frame [Railroader/Standard Car Shader (Builtin)]", Host.Line(shows[0], "Body:"));
         Assert.Contains("Body Detail (car1) [Railroader/Standard Car Shader (Builtin)] _BaseColor=RGBA(1, 1, 1, 1) _Wear=0", Host.Line(shows[0], "Detail Model/Model:"));
         Assert.Contains("Body Paint [Railroader/Standard Car Shader (Builtin)] _BaseColor=RGBA(0, 0, 1, 1); Frame [Railroader/Standard Car Shader (Builtin)]", Host.Line(shows[1], "Body:"));
         Assert.Contains("Body Detail (car1) [Railroader/Standard Car Shader (Builtin)] _BaseColor=RGBA(0, 0, 1, 1)", Host.Line(shows[1], "Detail Model/Model:"));
         Assert.Contains("Body Detail (car2) [Railroader/Standard Car Shader (Builtin)] _BaseColor=RGBA(1, 1, 1, 1)", Host.Line(Host.SecondCar(shows[1]), "Detail Model/Model:"));
+        Assert.Contains("Trim (car1) [Railroader/Standard Car Shader (Builtin)] _BaseColor=RGBA(0, 0, 1, 1)", Host.Line(shows[1], "Detail Model/Model:"));
     }
 
     [Fact]
