@@ -53,18 +53,18 @@ namespace BrateTia
                 // The car is looked up first as Car, then as DieselLocomotive, then as
                 // SteamLocomotive. The first one found in the parents, including inactive ones, is
                 // used.
-                var component = controller.GetComponentInParent<Car>(true);
-                if (component == null)
+                var car = controller.GetComponentInParent<Car>(true);
+                if (car == null)
                 {
-                    component = controller.GetComponentInParent<DieselLocomotive>(true);
+                    car = controller.GetComponentInParent<DieselLocomotive>(true);
                 }
-                if (component == null)
+                if (car == null)
                 {
-                    component = controller.GetComponentInParent<SteamLocomotive>(true);
+                    car = controller.GetComponentInParent<SteamLocomotive>(true);
                 }
-                if (component != null)
+                if (car != null)
                 {
-                    var comps = component.Definition.Components.OfType<MaterialColorizerComponent>().ToArray();
+                    var colorizers = car.Definition.Components.OfType<MaterialColorizerComponent>().ToArray();
                     foreach (var renderer in controller.GetComponentsInChildren<Renderer>(true))
                     {
                         // Each car-shader material is cloned so that setting wear and colour
@@ -73,46 +73,46 @@ namespace BrateTia
                         // for this car by an earlier pass is kept rather than copied again.
                         renderer.sharedMaterials = renderer.sharedMaterials.Select((mat) =>
                         {
-                            if (mat.shader.name == "Railroader/Standard Car Shader (Builtin)" && !mat.name.EndsWith(" (" + component.id + ")"))
+                            if (mat.shader.name == "Railroader/Standard Car Shader (Builtin)" && !mat.name.EndsWith(" (" + car.id + ")"))
                             {
                                 var newMat = UnityEngine.Object.Instantiate(mat);
-                                newMat.name = mat.name + " (" + component.id + ")";
+                                newMat.name = mat.name + " (" + car.id + ")";
                                 return newMat;
                             }
                             return mat;
                         }).ToArray();
-                        int num = 0;
-                        foreach (var material2 in renderer.sharedMaterials)
+                        int materialIndex = 0;
+                        foreach (var material in renderer.sharedMaterials)
                         {
-                            if (material2.shader.name == "Railroader/Standard Car Shader (Builtin)")
+                            if (material.shader.name == "Railroader/Standard Car Shader (Builtin)")
                             {
                                 // Wear rises as condition falls. For example, condition 1 gives 0,
                                 // 0.625 gives 0.5, and 0.25 or lower gives 1, because InverseLerp
                                 // clamps to 0..1.
-                                material2.SetFloat("_Wear", Mathf.InverseLerp(1f, 0.25f, component.Condition));
+                                material.SetFloat("_Wear", Mathf.InverseLerp(1f, 0.25f, car.Condition));
                                 // The colour is reset to white before colourizers are applied, so
                                 // a material with no matching colourizer is not tinted. When
                                 // several colourizers match, the last match wins.
-                                material2.SetColor("_BaseColor", UnityEngine.Color.white);
-                                foreach (var item in comps)
+                                material.SetColor("_BaseColor", UnityEngine.Color.white);
+                                foreach (var item in colorizers)
                                 {
                                     // Matched on the name without the car id, as given in the definition.
-                                    if (item.DoesNameMatch(material2.name.Replace(" (" + component.id + ")", "")))
+                                    if (item.DoesNameMatch(material.name.Replace(" (" + car.id + ")", "")))
                                     {
-                                        renderer.sharedMaterials[num].SetColor("_BaseColor", Main.GetColorForKeyValue(component.KeyValueObject, item.ColorID));
+                                        renderer.sharedMaterials[materialIndex].SetColor("_BaseColor", Main.GetColorForKeyValue(car.KeyValueObject, item.ColorID));
                                     }
                                 }
                             }
-                            num++;
+                            materialIndex++;
                         }
                     }
                     return;
                 }
                 // Reached only when no car was found in the parents. Wear is then cleared on every
                 // renderer's material.
-                foreach (Renderer renderer2 in controller.GetComponentsInChildren<Renderer>())
+                foreach (Renderer renderer in controller.GetComponentsInChildren<Renderer>())
                 {
-                    renderer2.sharedMaterial.SetFloat("_Wear", 0f);
+                    renderer.sharedMaterial.SetFloat("_Wear", 0f);
                 }
             }
         }
@@ -133,7 +133,7 @@ namespace BrateTia
             {
                 // The colour tab is also shown when the car has any colour painter, colourable
                 // image or material colourizer component.
-                __result = (car.Definition.Components.OfType<ColorPainterComponent>().Any<ColorPainterComponent>() || car.Definition.Components.OfType<ColorableImageComponent>().Any<ColorableImageComponent>() || car.Definition.Components.OfType<MaterialColorizerComponent>().Any<MaterialColorizerComponent>());
+                __result = (car.Definition.Components.OfType<ColorPainterComponent>().Any() || car.Definition.Components.OfType<ColorableImageComponent>().Any() || car.Definition.Components.OfType<MaterialColorizerComponent>().Any());
             }
         }
     }
@@ -147,52 +147,46 @@ namespace BrateTia
             // order, and adds one colour dropdown per id.
             builder.AddSection("Tinker's Logos and Deco Colors", delegate (UIPanelBuilder builder)
             {
-                new List<ColorPainterComponent>();
-                List<ColorPainterComponent> list3 = ____car.Definition.Components.OfType<ColorPainterComponent>().ToList();
-                List<ColorableImageComponent> list = new();
-                list = ____car.Definition.Components.OfType<ColorableImageComponent>().ToList();
-                List<string> list4 = new List<string>();
-                foreach (ColorPainterComponent colorPainterComponent in list3)
+                List<ColorPainterComponent> painters = ____car.Definition.Components.OfType<ColorPainterComponent>().ToList();
+                List<ColorableImageComponent> images = ____car.Definition.Components.OfType<ColorableImageComponent>().ToList();
+                List<string> colorIDs = new List<string>();
+                foreach (ColorPainterComponent colorPainterComponent in painters)
                 {
-                    if (!list4.Contains(colorPainterComponent.ColorID))
+                    if (!colorIDs.Contains(colorPainterComponent.ColorID))
                     {
-                        list4.Add(colorPainterComponent.ColorID);
+                        colorIDs.Add(colorPainterComponent.ColorID);
                     }
                 }
-                foreach (ColorableImageComponent colorableImageComponent in list)
+                foreach (ColorableImageComponent colorableImageComponent in images)
                 {
-                    if (!list4.Contains(colorableImageComponent.ColorID))
+                    if (!colorIDs.Contains(colorableImageComponent.ColorID))
                     {
-                        list4.Add(colorableImageComponent.ColorID);
+                        colorIDs.Add(colorableImageComponent.ColorID);
                     }
                 }
                 foreach (MaterialColorizerComponent materialColorizerComponent in ____car.Definition.Components.OfType<MaterialColorizerComponent>())
                 {
-                    if (!list4.Contains(materialColorizerComponent.ColorID))
+                    if (!colorIDs.Contains(materialColorizerComponent.ColorID))
                     {
-                        list4.Add(materialColorizerComponent.ColorID);
+                        colorIDs.Add(materialColorizerComponent.ColorID);
                     }
                 }
                 // "base" and "lettering" are left out of this section.
-                list4.Remove("base");
-                list4.Remove("lettering");
-                using (List<string>.Enumerator enumerator = list4.GetEnumerator())
+                colorIDs.Remove("base");
+                colorIDs.Remove("lettering");
+                foreach (string id in colorIDs)
                 {
-                    while (enumerator.MoveNext())
+                    // Colours are stored under "legoscolors." plus the id. The same prefix is
+                    // granted crew write access in CarAuthCheckPatch and is copied to coupled
+                    // cars.
+                    ColorValue value = new ColorValue((string)____car.KeyValueObject["legoscolors." + id]);
+                    builder.AddField(id, builder.AddColorDropdown(value.Hex, delegate (string newValue)
                     {
-                        string id2 = enumerator.Current;
-                        // Colours are stored under "legoscolors." plus the id. The same prefix is
-                        // granted crew write access in CarAuthCheckPatch and is copied to coupled
-                        // cars.
-                        ColorValue value = new ColorValue((string)____car.KeyValueObject["legoscolors." + id2]);
-                        builder.AddField(id2, builder.AddColorDropdown(value.Hex, delegate (string newValue)
-                        {
-                            value.SetColor(newValue);
-                            // The change goes through StateManager so it is applied as a property
-                            // change on the car rather than set directly.
-                            StateManager.ApplyLocal(new Game.Messages.PropertyChange(____car.id, "legoscolors." + id2, value.ToValue()));
-                        }));
-                    }
+                        value.SetColor(newValue);
+                        // The change goes through StateManager so it is applied as a property
+                        // change on the car rather than set directly.
+                        StateManager.ApplyLocal(new Game.Messages.PropertyChange(____car.id, "legoscolors." + id, value.ToValue()));
+                    }));
                 }
             }, 0f);
         }
@@ -224,18 +218,18 @@ namespace BrateTia
                     // numberingfont in the same way in RenderDecal and KeyValueSetupPatch.
                     Main.SetFont(____car, "Tender");
                 }));
-                int num = fontIDs.IndexOf("Default");
+                int numberingFontIndex = fontIDs.IndexOf("Default");
                 if (____car.KeyValueObject.Keys.Contains("numberingfont"))
                 {
-                    num = fontIDs.IndexOf(____car.KeyValueObject["numberingfont"].StringValue);
+                    numberingFontIndex = fontIDs.IndexOf(____car.KeyValueObject["numberingfont"].StringValue);
                 }
                 else
                 {
-                    num = fontIDs.IndexOf("Default");
+                    numberingFontIndex = fontIDs.IndexOf("Default");
                 }
-                builder.AddField("Numbering Font", builder.AddDropdown(fontIDs, num, delegate (int numIndex)
+                builder.AddField("Numbering Font", builder.AddDropdown(fontIDs, numberingFontIndex, delegate (int index)
                 {
-                    Main.SetKey(____car, "numberingfont", fontIDs[numIndex]);
+                    Main.SetKey(____car, "numberingfont", fontIDs[index]);
                     Main.SetFont(____car, "Number");
                 }));
             }, 0f);
@@ -248,10 +242,7 @@ namespace BrateTia
                     {
                         // Several components can share one ID. Distinct makes sure each ID gets
                         // exactly one input row.
-                        foreach (string id in ____car.Definition.Components.OfType<CustomTextDecalComponent>().Select((x) =>
-                        {
-                            return x.ID;
-                        }).Distinct<string>().ToList<string>())
+                        foreach (string id in ____car.Definition.Components.OfType<CustomTextDecalComponent>().Select(x => x.ID).Distinct().ToList())
                         {
                             builder.AddLabel(id);
                             builder.HStack(delegate (UIPanelBuilder builder)
@@ -262,21 +253,21 @@ namespace BrateTia
                                     // string, which clears the custom text.
                                     Main.SetKey(____car, id + ".lettering", (string)(string.IsNullOrEmpty(newValue) ? Value.Null() : Value.String(newValue)));
                                 }, null, null).FlexibleWidth();
-                                int numIndex = fontIDs.IndexOf("Default");
+                                int fontIndex = fontIDs.IndexOf("Default");
                                 if (____car.KeyValueObject.Keys.Contains(id + ".font"))
                                 {
-                                    numIndex = fontIDs.IndexOf(____car.KeyValueObject[id + ".font"].StringValue);
+                                    fontIndex = fontIDs.IndexOf(____car.KeyValueObject[id + ".font"].StringValue);
                                 }
                                 else
                                 {
-                                    numIndex = fontIDs.IndexOf("Default");
+                                    fontIndex = fontIDs.IndexOf("Default");
                                 }
-                                builder.AddDropdown(fontIDs, numIndex, delegate (int numIndex)
+                                builder.AddDropdown(fontIDs, fontIndex, delegate (int index)
                                 {
                                     // Font choices for text boxes are stored as the ID plus
                                     // ".font". CarAuthCheckPatch grants crew write access to any
                                     // key with that suffix.
-                                    Main.SetKey(____car, id + ".font", fontIDs[numIndex]);
+                                    Main.SetKey(____car, id + ".font", fontIDs[index]);
                                 }).Width(200f);
                             }, 4f);
                         }
@@ -287,10 +278,7 @@ namespace BrateTia
             {
                 builder.AddSection("Tinker's Set Text Boxes", delegate (UIPanelBuilder builder)
                 {
-                    foreach (string id in ____car.Definition.Components.OfType<SetTextDecalComponent>().Select((x) =>
-                    {
-                        return x.ID;
-                    }).Distinct<string>().ToList<string>())
+                    foreach (string id in ____car.Definition.Components.OfType<SetTextDecalComponent>().Select(x => x.ID).Distinct().ToList())
                     {
                         int fontIndex = fontIDs.IndexOf("Default");
                         if (____car.KeyValueObject.Keys.Contains(id + ".font"))
@@ -301,9 +289,9 @@ namespace BrateTia
                         {
                             fontIndex = fontIDs.IndexOf("Default");
                         }
-                        builder.AddField(id, builder.AddDropdown(fontIDs, fontIndex, delegate (int numIndex)
+                        builder.AddField(id, builder.AddDropdown(fontIDs, fontIndex, delegate (int index)
                         {
-                            Main.SetKey(____car, id + ".font", fontIDs[numIndex]);
+                            Main.SetKey(____car, id + ".font", fontIDs[index]);
                         }));
                     }
                 }, 0f);
@@ -315,14 +303,14 @@ namespace BrateTia
                     // Stays empty until the user picks an entry, so pressing Apply before choosing
                     // anything does nothing.
                     string selectedName = "";
-                    List<String> names = ____car.Definition.Components.OfType<DefaultLivelryComponent>().Select(x => x.Name).ToList();
+                    List<string> names = ____car.Definition.Components.OfType<DefaultLivelryComponent>().Select(x => x.Name).ToList();
                     // "None" is placed at index 0, which is the dropdown's starting selection.
                     names.Insert(0, "None");
                     t.HStack(delegate (UIPanelBuilder x)
                     {
-                        x.AddDropdown(names, 0, delegate (int numIndex)
+                        x.AddDropdown(names, 0, delegate (int index)
                         {
-                            selectedName = names[numIndex];
+                            selectedName = names[index];
                         }).FlexibleWidth();
                         x.AddButton("Apply", delegate ()
                         {
@@ -346,71 +334,63 @@ namespace BrateTia
         /// </summary>
         private static void Postfix(Car ____car)
         {
-            ColorPainter[] componentsInChildren = ____car.GetComponentsInChildren<ColorPainter>();
-            List<string> list = new List<string>();
+            ColorPainter[] painters = ____car.GetComponentsInChildren<ColorPainter>();
+            List<string> keys = new List<string>();
             if (____car.KeyValueObject.Keys.Contains("letteringfont"))
             {
-                list.Add("letteringfont");
+                keys.Add("letteringfont");
             }
             if (____car.KeyValueObject.Keys.Contains("numberingfont"))
             {
-                list.Add("numberingfont");
+                keys.Add("numberingfont");
             }
-            foreach (CustomTextDecalComponent custC in ____car.Definition.Components.OfType<CustomTextDecalComponent>())
+            foreach (CustomTextDecalComponent customText in ____car.Definition.Components.OfType<CustomTextDecalComponent>())
             {
                 // Custom text and its font are copied only for components marked CopyToCoupled,
                 // and only when this car has a value set.
-                if (custC.CopyToCoupled && ____car.KeyValueObject.Keys.Contains(custC.ID + ".font"))
+                if (customText.CopyToCoupled && ____car.KeyValueObject.Keys.Contains(customText.ID + ".font"))
                 {
-                    list.Add(custC.ID + ".font");
+                    keys.Add(customText.ID + ".font");
                 }
-                if (custC.CopyToCoupled && ____car.KeyValueObject.Keys.Contains(custC.ID + ".lettering"))
+                if (customText.CopyToCoupled && ____car.KeyValueObject.Keys.Contains(customText.ID + ".lettering"))
                 {
-                    list.Add(custC.ID + ".lettering");
+                    keys.Add(customText.ID + ".lettering");
                 }
             }
-            foreach (ColorPainter colorPainter in componentsInChildren)
+            foreach (ColorPainter colorPainter in painters)
             {
-                if (!(colorPainter.id == "base") && !(colorPainter.id == "lettering"))
+                if (colorPainter.id != "base" && colorPainter.id != "lettering")
                 {
-                    list.Add(colorPainter.id);
+                    keys.Add(colorPainter.id);
                 }
             }
             foreach (MaterialColorizerComponent materialColorizerComponent in ____car.Definition.Components.OfType<MaterialColorizerComponent>())
             {
                 // The membership check stops one colour id from being listed twice when several
                 // colourizers share it.
-                if (!(materialColorizerComponent.ColorID == "base") && !(materialColorizerComponent.ColorID == "lettering") && !list.Contains("legoscolors." + materialColorizerComponent.ColorID))
+                if (materialColorizerComponent.ColorID != "base" && materialColorizerComponent.ColorID != "lettering" && !keys.Contains("legoscolors." + materialColorizerComponent.ColorID))
                 {
-                    list.Add("legoscolors." + materialColorizerComponent.ColorID);
+                    keys.Add("legoscolors." + materialColorizerComponent.ColorID);
                 }
             }
-            using (IEnumerator<Car> enumerator = ____car.EnumerateCoupled(Car.LogicalEnd.A).GetEnumerator())
+            foreach (Car car in ____car.EnumerateCoupled(Car.LogicalEnd.A))
             {
-                while (enumerator.MoveNext())
+                foreach (string key in keys)
                 {
-                    Car car = enumerator.Current;
-                    using (List<string>.Enumerator enumerator3 = list.GetEnumerator())
+                    // Values are written only to player-owned cars. The font refresh below
+                    // still runs for every coupled car.
+                    if (car.IsOwnedByPlayer)
                     {
-                        while (enumerator3.MoveNext())
-                        {
-                            string key2 = enumerator3.Current;
-                            // Values are written only to player-owned cars. The font refresh below
-                            // still runs for every coupled car.
-                            if (car.IsOwnedByPlayer)
-                            {
-                                // Every value is copied as a string property, whatever kind of
-                                // value it held on the source car.
-                                Game.Messages.StringPropertyValue value = new Game.Messages.StringPropertyValue((string)____car.KeyValueObject[key2]);
-                                StateManager.ApplyLocal(new Game.Messages.PropertyChange(car.id, key2, value));
-                            }
-                        }
+                        // Every value is copied as a string property, whatever kind of
+                        // value it held on the source car.
+                        Game.Messages.StringPropertyValue value = new Game.Messages.StringPropertyValue((string)____car.KeyValueObject[key]);
+                        StateManager.ApplyLocal(new Game.Messages.PropertyChange(car.id, key, value));
                     }
-                    // Refreshes both text groups so that copied fonts show without waiting for the
-                    // key observers.
-                    Main.SetFont(car, "Number");
-                    Main.SetFont(car, "Tender");
                 }
+                // Refreshes both text groups so that copied fonts show without waiting for the
+                // key observers.
+                Main.SetFont(car, "Number");
+                Main.SetFont(car, "Tender");
             }
         }
     }
@@ -426,9 +406,7 @@ namespace BrateTia
         {
             try
             {
-                Shader.PropertyToID("_condition");
-                DecalProjector[] componentsInChildren = __instance.gameObject.GetComponentsInChildren<DecalProjector>(true);
-                foreach (DecalProjector decalProjector in componentsInChildren)
+                foreach (DecalProjector decalProjector in __instance.gameObject.GetComponentsInChildren<DecalProjector>(true))
                 {
                     if (decalProjector.material != null)
                     {
@@ -436,7 +414,7 @@ namespace BrateTia
                         {
                             // The decal shader takes the inverse of condition. For example,
                             // condition 0.3 gives _condition 0.7.
-                            decalProjector.material.SetFloat("_condition", (float)(1f - ____condition));
+                            decalProjector.material.SetFloat("_condition", 1f - ____condition);
                         }
                     }
                 }
@@ -444,20 +422,20 @@ namespace BrateTia
                 {
                     foreach (Renderer renderer in detailModelController.GetComponentsInChildren<Renderer>())
                     {
-                        foreach (Material material2 in renderer.sharedMaterials)
+                        foreach (Material material in renderer.sharedMaterials)
                         {
                             // Uses the same wear curve as DetailModelConditionPatch so detail
                             // models age the same way after the initial configuration.
-                            material2.SetFloat("_Wear", Mathf.InverseLerp(1f, 0.25f, __instance.Condition));
+                            material.SetFloat("_Wear", Mathf.InverseLerp(1f, 0.25f, __instance.Condition));
                         }
                     }
                 }
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
                 // Any failure is logged, and the game's own condition update, which has already
                 // run, is left in place.
-                Main.myModEntry.Logger.Log(string.Format("Condition Setting Broke: {0}\n{1}", arg, arg.StackTrace));
+                Main.myModEntry.Logger.Log(string.Format("Condition Setting Broke: {0}\n{1}", ex, ex.StackTrace));
             }
         }
     }
@@ -502,31 +480,30 @@ namespace BrateTia
 
             try
             {
-                CanvasGroup[] componentsInChildren = __instance.container.GetComponentsInChildren<CanvasGroup>();
-                Dictionary<string, CanvasGroup> dictionary = new Dictionary<string, CanvasGroup>();
-                foreach (CanvasGroup canvasGroup in componentsInChildren)
+                Dictionary<string, CanvasGroup> groups = new Dictionary<string, CanvasGroup>();
+                foreach (CanvasGroup canvasGroup in __instance.container.GetComponentsInChildren<CanvasGroup>())
                 {
                     // Dictionary.Add throws on duplicate group names. The catch below then logs
                     // the error and no clones are made in that pass.
-                    dictionary.Add(canvasGroup.name, canvasGroup);
+                    groups.Add(canvasGroup.name, canvasGroup);
                 }
                 if (!Main.fonts.ContainsKey("Default"))
                 {
                     // "Default" is filled once from the original Number group's font. Because
                     // Main.fonts is static, this entry stays for later renderers too.
-                    Main.fonts.Add("Default", dictionary["Number"].GetComponentInChildren<TMP_Text>().font);
+                    Main.fonts.Add("Default", groups["Number"].GetComponentInChildren<TMP_Text>().font);
                 }
                 foreach (KeyValuePair<string, TMP_FontAsset> font in Main.fonts)
                 {
                     // The "Number." clone is the marker that all three clones exist for a font, so
                     // each renderer container gets them only once.
-                    if (!dictionary.ContainsKey("Number." + font.Key))
+                    if (!groups.ContainsKey("Number." + font.Key))
                     {
-                        NewMethodLogos("Number", dictionary["Number"].gameObject, font, __instance);
-                        NewMethodLogos("Tender", dictionary["Tender"].gameObject, font, __instance);
+                        CloneCanvasGroup("Number", groups["Number"].gameObject, font, __instance);
+                        CloneCanvasGroup("Tender", groups["Tender"].gameObject, font, __instance);
                         // Custom groups have no template of their own and are cloned from the
                         // Tender group.
-                        NewMethodLogos("Custom", dictionary["Tender"].gameObject, font, __instance);
+                        CloneCanvasGroup("Custom", groups["Tender"].gameObject, font, __instance);
                     }
                 }
             }
@@ -539,12 +516,12 @@ namespace BrateTia
         /// Clones a canvas group and gives it the given font. Its name follows the pattern
         /// type.fontKey, such as "Tender.Default", which is the name RenderDecal points decals to.
         /// </summary>
-        private static void NewMethodLogos(string type, GameObject original, KeyValuePair<string, TMP_FontAsset> font, CanvasDecalRenderer __instance)
+        private static void CloneCanvasGroup(string type, GameObject original, KeyValuePair<string, TMP_FontAsset> font, CanvasDecalRenderer renderer)
         {
             GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(original);
             // SetParent keeps the world pose, so the local position, scale and RectTransform
             // layout are copied back from the original afterwards.
-            gameObject.transform.SetParent(__instance.container);
+            gameObject.transform.SetParent(renderer.container);
             gameObject.transform.localPosition = Vector3.zero;
             gameObject.transform.localScale = Vector3.one;
             gameObject.GetComponent<RectTransform>().anchoredPosition = original.GetComponent<RectTransform>().anchoredPosition;
@@ -587,25 +564,25 @@ namespace BrateTia
         /// </summary>
         public static bool Prefix(DecalProjectorHelper __instance)
         {
-            Car componentInParent = __instance.GetComponentInParent<Car>();
-            string str = "";
+            Car car = __instance.GetComponentInParent<Car>();
+            string fontKey = "";
             if (__instance.templateName.StartsWith("Tender"))
             {
-                str = "letteringfont";
+                fontKey = "letteringfont";
             }
             if (__instance.templateName.StartsWith("Number"))
             {
-                str = "numberingfont";
+                fontKey = "numberingfont";
             }
             if (__instance.templateName.StartsWith("Custom"))
             {
                 return true;
             }
-            if (componentInParent.KeyValueObject.Keys.Contains(str) && str != "")
+            if (car.KeyValueObject.Keys.Contains(fontKey) && fontKey != "")
             {
                 // The first six characters are kept because "Tender" and "Number" are both six
                 // letters long. For example, "Number" with font "Serif" becomes "Number.Serif".
-                __instance.templateName = __instance.templateName.Substring(0, 6) + "." + (string)componentInParent.KeyValueObject[str];
+                __instance.templateName = __instance.templateName.Substring(0, 6) + "." + (string)car.KeyValueObject[fontKey];
             }
             else
             {
@@ -622,21 +599,17 @@ namespace BrateTia
         {
             // "randomdefault" marks a car whose livery has already been picked, so the random
             // livery is applied only once per car.
-            bool flag = !__instance.KeyValueObject.Keys.Contains("randomdefault");
-            if (flag)
+            if (!__instance.KeyValueObject.Keys.Contains("randomdefault"))
             {
                 // Only the host picks the livery.
-                bool isHost = StateManager.IsHost;
-                if (isHost)
+                if (StateManager.IsHost)
                 {
-                    DefaultLivelryComponent[] array = __instance.Definition.Components.OfType<DefaultLivelryComponent>().ToArray<DefaultLivelryComponent>();
-                    bool flag2 = array.Length != 0;
-                    if (flag2)
+                    DefaultLivelryComponent[] liveries = __instance.Definition.Components.OfType<DefaultLivelryComponent>().ToArray();
+                    if (liveries.Length != 0)
                     {
                         // The integer Range excludes its upper bound, so any index from 0 to
                         // Length-1 can be chosen.
-                        DefaultLivelryComponent defaultLivelryComponent = array[global::UnityEngine.Random.Range(0, array.Length)];
-                        Main.SetLivery(__instance, defaultLivelryComponent);
+                        Main.SetLivery(__instance, liveries[UnityEngine.Random.Range(0, liveries.Length)]);
                         __instance.KeyValueObject["randomdefault"] = true;
                     }
                 }
