@@ -57,14 +57,14 @@ public static class Main
 		try
 		{
 			// Add new components with their builders
-			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "CustomImage", typeof(CustomImageComponent), (IComponentBuilder)Activator.CreateInstance(typeof(CustomImageComponentBuilder)));
-			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "ColorPainterComponent", typeof(ColorPainterComponent), (IComponentBuilder)Activator.CreateInstance(typeof(ColorPainterComponentBuilder)));
-			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "SetTextDecalComponent", typeof(SetTextDecalComponent), (IComponentBuilder)Activator.CreateInstance(typeof(SetTextDecalComponentBuilder)));
-			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "CustomTextDecalComponent", typeof(CustomTextDecalComponent), (IComponentBuilder)Activator.CreateInstance(typeof(CustomTextDecalComponentBuilder)));
+			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "CustomImage", typeof(CustomImageComponent), new CustomImageComponentBuilder());
+			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "ColorPainterComponent", typeof(ColorPainterComponent), new ColorPainterComponentBuilder());
+			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "SetTextDecalComponent", typeof(SetTextDecalComponent), new SetTextDecalComponentBuilder());
+			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "CustomTextDecalComponent", typeof(CustomTextDecalComponent), new CustomTextDecalComponentBuilder());
 			
-			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "DefaultLivelryComponent", typeof(DefaultLivelryComponent), (IComponentBuilder)Activator.CreateInstance(typeof(DefaultLivelryComponentBuilder)));
-			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "ColorableImageComponent", typeof(ColorableImageComponent), (IComponentBuilder)Activator.CreateInstance(typeof(ColorableImageComponentBuilder)));
-			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "MaterialColorizerComponent", typeof(MaterialColorizerComponent), (IComponentBuilder)Activator.CreateInstance(typeof(MaterialColorizerComponentBuilder)));
+			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "DefaultLivelryComponent", typeof(DefaultLivelryComponent), new DefaultLivelryComponentBuilder());
+			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "ColorableImageComponent", typeof(ColorableImageComponent), new ColorableImageComponentBuilder());
+			LibraryOfStuff.AddNewComponent(typeof(Model.Definition.Component), "MaterialColorizerComponent", typeof(MaterialColorizerComponent), new MaterialColorizerComponentBuilder());
 			LibraryOfStuff.AddNewComponent(typeof(PrefabModelComponent), typeof(PrefabModelComponentBuilder));
 			
 			
@@ -130,8 +130,8 @@ public static class Main
 				foreach (string file in files)
 				{
 					paths.Add(file);
-					string[] arr2 = file.Split(Path.DirectorySeparatorChar);
-					string fileName = arr2[arr2.Length - 1];
+					string[] split = file.Split(Path.DirectorySeparatorChar);
+					string fileName = split[split.Length - 1];
 					// For example, mod "Foo" shipping logo.png gives "Foo.logo.png", so two mods
 					// can ship the same file name. Add throws on a repeated id, so this scan must
 					// run only once.
@@ -193,9 +193,7 @@ public static class Main
 
 	public static void SetKey(Car car, string key, string value)
 	{
-		Game.Messages.StringPropertyValue val = new StringPropertyValue(value);
-
-		StateManager.ApplyLocal(new PropertyChange(car.id, key, val));
+		StateManager.ApplyLocal(new PropertyChange(car.id, key, new StringPropertyValue(value)));
 	}
 
 	public static void SetLivery(Car car, DefaultLivelryComponent component)

@@ -211,8 +211,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         public Shader(string name) { this.name = name; }
-
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
