@@ -47,12 +47,12 @@ namespace BrateTia
             {
                 // Unlike the other builders this looks only for Car and has no try block, so a
                 // missing car throws out of the build.
-                var c = ctx.AnimatorGameObject.GetComponentInParent<Car>();
+                var car = ctx.AnimatorGameObject.GetComponentInParent<Car>();
                 // Defaults are written only when no value is stored, so saved font and text
                 // survive reloads.
-                if (!c.KeyValueObject.Keys.Contains(component.ID + ".font"))
+                if (!car.KeyValueObject.Keys.Contains(component.ID + ".font"))
                 {
-                    c.KeyValueObject[component.ID + ".font"] = component.Font;
+                    car.KeyValueObject[component.ID + ".font"] = component.Font;
                 }
 
                 var projector = ctx.GameObject.AddComponent<DecalProjector>();
@@ -72,8 +72,8 @@ namespace BrateTia
                         helper.ForceColor(col.Value);
                     }
                 }
-                if (!c.KeyValueObject.Keys.Contains(component.ID+ ".lettering")) {
-                    c.KeyValueObject[component.ID + ".lettering"] = component.DefaultText ;
+                if (!car.KeyValueObject.Keys.Contains(component.ID+ ".lettering")) {
+                    car.KeyValueObject[component.ID + ".lettering"] = component.DefaultText ;
                 }
 
                 

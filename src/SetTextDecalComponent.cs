@@ -46,12 +46,12 @@ namespace BrateTia
         {
             if (!component.Debug)
             {
-                var c = ctx.AnimatorGameObject.GetComponentInParent<Car>();
+                var car = ctx.AnimatorGameObject.GetComponentInParent<Car>();
                 // The default font is written only when no font is stored, so the player's pick
                 // survives reloads.
-                if (!c.KeyValueObject.Keys.Contains(component.ID + ".font"))
+                if (!car.KeyValueObject.Keys.Contains(component.ID + ".font"))
                 {
-                    c.KeyValueObject[component.ID + ".font"] = component.Font;
+                    car.KeyValueObject[component.ID + ".font"] = component.Font;
                 }
 
                 var projector = ctx.GameObject.AddComponent<DecalProjector>();
